@@ -19,6 +19,7 @@ using System.Security.Principal;
 using System.Reflection;
 using System.Web.Hosting;
 using System.Diagnostics;
+using HostingEnvironment = System.Web.Hosting.HostingEnvironment;
 
 namespace Zalratec.AspNet.Bridge
 {
