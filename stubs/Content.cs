@@ -342,19 +342,14 @@ namespace Zalratec.Core
 		{
 			Locator locator = new Locator(url);
 			itemRef = locator.IsFriendlyUrl ? locator.ItemReference : null;
-			return itemRef == null ? url.ToString() : NormalUrl(locator, true);
+			return itemRef == null ? url.ToString() : locator.NormalUrl(true);
 		}
 
 		/// <summary>Maps a friendly path to the item's normal URL; other paths are returned as they are.</summary>
 		public string MapToNormalUrl(Uri baseUrl, string path)
 		{
 			Locator locator = new Locator(path);
-			return locator.IsFriendlyUrl && locator.ItemReference != null ? NormalUrl(locator, false) : path;
-		}
-
-		static string NormalUrl(Locator locator, bool absolute)
-		{
-			return new Locator(locator.ItemReference, locator.Query) { UseFriendlyNames = false, UseXmlEncoding = false }.ToString(absolute);
+			return locator.IsFriendlyUrl && locator.ItemReference != null ? locator.NormalUrl(false) : path;
 		}
 
 		/// <summary>Gets the friendly path of a URL's item, or null.</summary>

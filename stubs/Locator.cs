@@ -140,7 +140,7 @@ namespace Zalratec.Core
 			}
 		}
 
-		string Build(bool absolute, bool xmlEncode)
+		string Build(bool absolute, bool xmlEncode, bool normal = false)
 		{
 			ItemInfo info = ItemReference == null ? null : Site.Current.Cms.GetItemInfoByNumber(ItemReference.Number);
 			Channel ch = ItemReference?.Channel ?? info?.Channel;
@@ -150,12 +150,12 @@ namespace Zalratec.Core
 			QueryParameters query = new QueryParameters();
 			query.Add(Query);
 			string path;
-			if (info?.AssetFolder != null && info.AssetPath != null)
+			if (!normal && info?.AssetFolder != null && info.AssetPath != null)
 			{
 				path = info.AssetFolder.Url + "/" + info.AssetPath;
 				query.Remove(ch.IdParameter);
 			}
-			else if (UseFriendlyNames && ch.UseFriendlyNames && info?.FriendlyName != null && ch.FriendlyName != null)
+			else if (!normal && UseFriendlyNames && ch.UseFriendlyNames && info?.FriendlyName != null && ch.FriendlyName != null)
 			{
 				path = "/" + ch.FriendlyName + "/" + info.FriendlyName;
 				query.Remove(ch.IdParameter);
@@ -190,6 +190,12 @@ namespace Zalratec.Core
 		public override string ToString()
 		{
 			return ToString(false);
+		}
+
+		/// <summary>Gets the normal URL (/DefaultDocument?id=N), not XML-encoded.</summary>
+		internal string NormalUrl(bool absolute)
+		{
+			return Build(absolute, false, true);
 		}
 
 		/// <summary>Gets the absolute URL, not XML-encoded.</summary>
