@@ -270,7 +270,7 @@ namespace Zalratec.AspNet.Bridge
 
 				// strip through /res/
 				if (path.StartsWith("/cms", StringComparison.Ordinal))
-					path = path.Substring(r + 9);
+					path = path.Substring(r + 5);
 				else
 					path = path.Substring(r + 5);
 

@@ -37,43 +37,48 @@ namespace Zalratec.Base
 		RuntimeUnload = 1
 	}
 
-	/// <summary>An error of the CMS, with its number and formatted message.</summary>
-	public class ZalratecException : Exception
+	/// <summary>An error of the CMS, with its number, its HTTP status and its formatted message.</summary>
+	public class ZalratecException : HttpException
 	{
 		/// <summary>Initializes a new instance with a message.</summary>
-		public ZalratecException(string message) : base(message)
+		public ZalratecException(string message) : base(500, message)
 		{
 		}
 
 		/// <summary>Initializes a new instance with a message and its cause.</summary>
-		public ZalratecException(string message, Exception innerException) : base(message, innerException)
+		public ZalratecException(string message, Exception innerException) : base(500, message, innerException)
 		{
 		}
 
 		/// <summary>Initializes a new instance with an error number and a formatted message.</summary>
 		public ZalratecException(int errorNumber, string format, params object[] args)
-			: base(Format(format, args))
+			: this(500, errorNumber, Format(format, args), null)
 		{
-			ErrorNumber = errorNumber;
 		}
 
 		/// <summary>Initializes a new instance with an error number and a formatted message.</summary>
 		public ZalratecException(Enum error, string format, params object[] args)
-			: this(Convert.ToInt32(error), format, args)
+			: this(500, Convert.ToInt32(error), Format(format, args), null)
 		{
 		}
 
 		/// <summary>Initializes a new instance with an error number, a formatted message and its cause.</summary>
 		public ZalratecException(Enum error, string format, Exception innerException, params object[] args)
-			: base(Format(format, args), innerException)
+			: this(500, Convert.ToInt32(error), Format(format, args), innerException)
 		{
-			ErrorNumber = Convert.ToInt32(error);
+		}
+
+		/// <summary>Initializes a new instance with an HTTP status.</summary>
+		protected ZalratecException(int httpCode, int errorNumber, string message, Exception innerException)
+			: base(httpCode, message, innerException)
+		{
+			ErrorNumber = errorNumber;
 		}
 
 		/// <summary>Gets the error number.</summary>
 		public int ErrorNumber { get; }
 
-		static string Format(string format, object[] args)
+		static protected string Format(string format, object[] args)
 		{
 			return args == null || args.Length == 0 ? format : string.Format(format, args);
 		}
@@ -81,26 +86,8 @@ namespace Zalratec.Base
 		/// <summary>Gets the HTTP status of an error: 404 for a missing item, 401 for denied access, else 500.</summary>
 		public static void GetStatus(Exception ex, out int statusCode, out string statusDescription)
 		{
-			if (ex is HttpException http && http.GetHttpCode() > 0)
-			{
-				statusCode = http.GetHttpCode();
-				statusDescription = HttpWorkerRequest.GetStatusDescription(statusCode);
-			}
-			else if (ex is ItemNotFoundException)
-			{
-				statusCode = 404;
-				statusDescription = "Not Found";
-			}
-			else if (ex is SecurityException)
-			{
-				statusCode = 401;
-				statusDescription = "Unauthorized";
-			}
-			else
-			{
-				statusCode = 500;
-				statusDescription = "Internal Server Error";
-			}
+			statusCode = (ex as HttpException)?.GetHttpCode() ?? 500;
+			statusDescription = HttpWorkerRequest.GetStatusDescription(statusCode);
 		}
 	}
 
@@ -108,7 +95,7 @@ namespace Zalratec.Base
 	public class SecurityException : ZalratecException
 	{
 		/// <summary>Initializes a new instance with a formatted message.</summary>
-		public SecurityException(string format, params object[] args) : base(401, format, args)
+		public SecurityException(string format, params object[] args) : base(401, 401, Format(format, args), null)
 		{
 		}
 	}
@@ -117,7 +104,7 @@ namespace Zalratec.Base
 	public class ItemNotFoundException : ZalratecException
 	{
 		/// <summary>Initializes a new instance with a formatted message.</summary>
-		public ItemNotFoundException(string format, params object[] args) : base(404, format, args)
+		public ItemNotFoundException(string format, params object[] args) : base(404, 404, Format(format, args), null)
 		{
 		}
 

@@ -394,7 +394,7 @@ namespace Zalratec.Core
 			item = itemRef == null || channel == null ? null : channel.Items.Find(i => i.Number == itemRef.Number);
 			if (item == null)
 			{
-				string path = Request.Location.Address;
+				string path = HttpContext.Current?.Request.RawUrl ?? Request.Location.Address;
 				throw new ItemNotFoundException("The item could not be found: {0}", path) { Path = path };
 			}
 
