@@ -9,7 +9,7 @@ using System.Threading;
 
 namespace Bridge.Tests
 {
-	/// <summary>The application served through serve.sh from a temporary web root: web.config and bin from web/,
+	/// <summary>The application served through serve.sh from a temporary web root: the files and bin of web/,
 	/// and the test's own site.xml (none when null).</summary>
 	public class Server : IDisposable
 	{
@@ -20,7 +20,8 @@ namespace Bridge.Tests
 		{
 			Root = Path.Combine(Path.GetTempPath(), "bridge-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Path.Combine(Root, "App_Data"));
-			File.Copy(Path.Combine(repo, "web", "web.config"), Path.Combine(Root, "web.config"));
+			foreach (string file in Directory.GetFiles(Path.Combine(repo, "web")))
+				File.Copy(file, Path.Combine(Root, Path.GetFileName(file)));
 			Directory.CreateSymbolicLink(Path.Combine(Root, "bin"), Path.Combine(repo, "web", "bin"));
 			if (siteXml != null)
 				WriteSite(siteXml);
