@@ -38,11 +38,6 @@ namespace Zalratec.Core
 			}
 			return sb.ToString();
 		}
-
-		public override string ToString()
-		{
-			return ToString(false);
-		}
 	}
 
 	/// <summary>The location of an item or of a file: an item number, or a URL.</summary>

@@ -228,9 +228,6 @@ namespace Zalratec.Core
 				StringComparer.OrdinalIgnoreCase);
 		}
 
-		/// <summary>Gets the number of live sessions.</summary>
-		public int Count => count;
-
 		/// <summary>Counts a new session.</summary>
 		public void Add()
 		{

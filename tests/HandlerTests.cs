@@ -38,11 +38,6 @@ namespace Bridge.Tests
 			this.server = server;
 		}
 
-		static string[] Cookies(HttpResponseMessage response)
-		{
-			return response.Headers.TryGetValues("Set-Cookie", out var cookies) ? cookies.ToArray() : new string[0];
-		}
-
 		[Fact]
 		public void UnknownPathInAChannelRedirectsToItsErrorPage()
 		{
@@ -80,10 +75,10 @@ namespace Bridge.Tests
 			var next = server.Get("/en/visit");
 
 			Assert.Equal("Visit", Server.Body(first));
-			Assert.Contains(Cookies(first), c => c.StartsWith("ASP.NET_SessionId="));
+			Assert.Contains(Server.Cookies(first), c => c.StartsWith("ASP.NET_SessionId="));
 			Assert.Equal("Visit", Server.Body(next));
-			Assert.DoesNotContain(Cookies(next), c => c.StartsWith("ASP.NET_SessionId="));
-			Assert.DoesNotContain(Cookies(server.Get("/en/news")), c => c.StartsWith("ASP.NET_SessionId="));
+			Assert.DoesNotContain(Server.Cookies(next), c => c.StartsWith("ASP.NET_SessionId="));
+			Assert.DoesNotContain(Server.Cookies(server.Get("/en/news")), c => c.StartsWith("ASP.NET_SessionId="));
 		}
 
 		[Fact]

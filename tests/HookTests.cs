@@ -195,22 +195,17 @@ namespace Bridge.Tests
 			this.server = server;
 		}
 
-		static string[] Cookies(HttpResponseMessage response)
-		{
-			return response.Headers.TryGetValues("Set-Cookie", out var cookies) ? cookies.ToArray() : new string[0];
-		}
-
 		[Fact]
 		public void SessionCookieNeedsTheChannelsConsent()
 		{
 			string accepted = Convert.ToBase64String(Encoding.UTF8.GetBytes("ZalratecSession=1,other=0"));
 			string refused = Convert.ToBase64String(Encoding.UTF8.GetBytes("ZalratecSession=0"));
 
-			Assert.Contains(Cookies(server.Get("/en/start", "Cookie: ZalratecCookiePolicy_WEB=" + accepted)), c => c.StartsWith("ZalratecSession=") && c.Length > 40);
-			string deleted = Cookies(server.Get("/en/start", "Cookie: ZalratecCookiePolicy_WEB=" + refused + "; ZalratecSession=abc")).Single(c => c.StartsWith("ZalratecSession="));
+			Assert.Contains(Server.Cookies(server.Get("/en/start", "Cookie: ZalratecCookiePolicy_WEB=" + accepted)), c => c.StartsWith("ZalratecSession=") && c.Length > 40);
+			string deleted = Server.Cookies(server.Get("/en/start", "Cookie: ZalratecCookiePolicy_WEB=" + refused + "; ZalratecSession=abc")).Single(c => c.StartsWith("ZalratecSession="));
 			Assert.StartsWith("ZalratecSession=;", deleted);
 			Assert.Contains("expires=", deleted);
-			Assert.StartsWith("ZalratecSession=;", Cookies(server.Get("/en/start")).Single(c => c.StartsWith("ZalratecSession=")));
+			Assert.StartsWith("ZalratecSession=;", Server.Cookies(server.Get("/en/start")).Single(c => c.StartsWith("ZalratecSession=")));
 		}
 
 		[Fact]

@@ -36,9 +36,9 @@ namespace Bridge.Tests
 			this.server = server;
 		}
 
-		static string Cookies(HttpResponseMessage response)
+		static string CookieHeader(HttpResponseMessage response)
 		{
-			return string.Join("; ", response.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
+			return string.Join("; ", Server.Cookies(response).Select(c => c.Split(';')[0]));
 		}
 
 		[Fact]
@@ -74,7 +74,7 @@ namespace Bridge.Tests
 			var response = server.Get("/en/bare");
 
 			Assert.Contains("Bare page", Server.Body(response));
-			Assert.Contains("_cmsItem=6", Cookies(response));
+			Assert.Contains("_cmsItem=6", CookieHeader(response));
 		}
 
 		[Fact]
@@ -94,10 +94,10 @@ namespace Bridge.Tests
 		public void RegionClientStateIsKeptInTheSessionAndInCookies()
 		{
 			var first = server.Get("/Example.aspx");
-			var next = server.Get("/Example.aspx", "Cookie: " + Cookies(first));
+			var next = server.Get("/Example.aspx", "Cookie: " + CookieHeader(first));
 
 			Assert.Contains("<p>Last visit: </p>", Server.Body(first));
-			Assert.Contains("seen=yes", Cookies(first));
+			Assert.Contains("seen=yes", CookieHeader(first));
 			Assert.Contains("<p>Last visit: earlier</p>", Server.Body(next));
 			Assert.Contains("<p>Last cookie: yes</p>", Server.Body(next));
 		}

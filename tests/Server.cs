@@ -84,6 +84,12 @@ namespace Bridge.Tests
 			return response.Content.ReadAsStringAsync().Result;
 		}
 
+		/// <summary>Gets the Set-Cookie headers of a response.</summary>
+		public static string[] Cookies(HttpResponseMessage response)
+		{
+			return response.Headers.TryGetValues("Set-Cookie", out var cookies) ? cookies.ToArray() : new string[0];
+		}
+
 		static int FreePort()
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
