@@ -25,6 +25,9 @@ namespace Bridge.Tests
   <channel code=""MEMBERS"" friendlyName=""members"" root=""20"" secure=""true"" loginUrl=""/en/login"">
     <item number=""20"" friendlyName=""home"">Members only</item>
   </channel>
+  <channel code=""VIP"" friendlyName=""vip"" root=""30"" secure=""true"">
+    <item number=""30"" friendlyName=""lounge"">Lounge</item>
+  </channel>
   <user id=""1"" name=""anna"" token=""anna-token"" />
 </site>")
 			{
@@ -66,6 +69,7 @@ namespace Bridge.Tests
 			Assert.Equal(HttpStatusCode.Found, guest.StatusCode);
 			Assert.Equal(server.BaseUrl + "/en/login?ReturnUrl=%2fmembers%2fhome%3fa%3d1", guest.Headers.Location.OriginalString);
 			Assert.Equal("Members only", Server.Body(member));
+			Assert.Equal(server.BaseUrl + "/en/login?ReturnUrl=%2fcms.ashx%3fid%3d30", server.Get("/cms.ashx?id=30").Headers.Location.OriginalString);
 		}
 
 		[Fact]
