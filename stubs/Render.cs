@@ -259,7 +259,7 @@ namespace Zalratec.Core
 	/// <summary>A request to render an item.</summary>
 	public abstract class CmsRequest
 	{
-		UserProfile userProfile = UserContextBase.Current?.UserProfile;
+		UserProfile userProfile;
 
 		protected CmsRequest(Locator location)
 		{
