@@ -54,15 +54,9 @@ namespace Zalratec.Core
 		public Locator(string url)
 		{
 			if (int.TryParse(url, out int number))
-			{
-				ItemReference = new ItemRef(number);
-				Channel = ItemReference.Channel;
-				Query = new QueryParameters();
-			}
+				Init(new ItemRef(number), null);
 			else
-			{
 				Parse(new Uri(HttpContext.Current?.Request.Url ?? new Uri("http://localhost/"), url));
-			}
 		}
 
 		/// <summary>Initializes a locator from a URL.</summary>
@@ -72,6 +66,11 @@ namespace Zalratec.Core
 		}
 
 		internal Locator(ItemRef itemRef, NameValueCollection query = null)
+		{
+			Init(itemRef, query);
+		}
+
+		void Init(ItemRef itemRef, NameValueCollection query)
 		{
 			ItemReference = itemRef;
 			Channel = itemRef.Channel;
