@@ -73,6 +73,19 @@ namespace Bridge.Tests
 		}
 
 		[Fact]
+		public void GuestsJsonOrBasicAuthRequestToASecureChannelAnswersUnauthorized()
+		{
+			var json = server.Send(HttpMethod.Get, "/members/home", new ByteArrayContent(new byte[0]), "Content-Type: application/json");
+			var basic = server.Get("/members/home", "Authorization: Basic Z3Vlc3Q6eA==");
+
+			Assert.Equal(HttpStatusCode.Unauthorized, json.StatusCode);
+			Assert.Contains("<h1>Authorization Required</h1>", Server.Body(json));
+			Assert.Equal(HttpStatusCode.Unauthorized, basic.StatusCode);
+			Assert.Null(basic.Headers.Location);
+			Assert.Equal(HttpStatusCode.Found, server.Send(HttpMethod.Get, "/members/home", new ByteArrayContent(new byte[0]), "Content-Type: text/plain").StatusCode);
+		}
+
+		[Fact]
 		public void FirstFullRenderOfAnItemUsesSessionStateAndTheNextDoesNot()
 		{
 			var first = server.Get("/en/visit");

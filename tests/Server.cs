@@ -41,13 +41,15 @@ namespace Bridge.Tests
 			{
 				try
 				{
-					Client.GetAsync("/").Result.Dispose();
-					return;
+					// nginx answers 502 until fastcgi-mono-server4 listens.
+					using (HttpResponseMessage response = Client.GetAsync("/").Result)
+						if (response.StatusCode != HttpStatusCode.BadGateway)
+							return;
 				}
 				catch (AggregateException)
 				{
-					Thread.Sleep(500);
 				}
+				Thread.Sleep(500);
 			}
 			throw new TimeoutException("The server did not answer on " + BaseUrl);
 		}
