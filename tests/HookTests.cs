@@ -145,8 +145,8 @@ namespace Bridge.Tests
 			var first = server.Get("/en/start");
 			var next = server.Get("/en/start", "Cookie: ZalratecSession=abc");
 
-			Assert.Contains(first.Headers.GetValues("Set-Cookie"), c => c.StartsWith("ZalratecSession=") && c.Length > 40);
-			Assert.DoesNotContain(next.Headers.TryGetValues("Set-Cookie", out var cookies) ? cookies : new string[0], c => c.StartsWith("ZalratecSession="));
+			Assert.Contains(Server.Cookies(first), c => c.StartsWith("ZalratecSession=") && c.Length > 40);
+			Assert.DoesNotContain(Server.Cookies(next), c => c.StartsWith("ZalratecSession="));
 		}
 
 		[Fact]
@@ -156,7 +156,7 @@ namespace Bridge.Tests
 			var failed = server.Send(HttpMethod.Post, "/en/start", new StringContent("__zalratec_singlesignon_token_setcookie=other", Encoding.ASCII, "application/x-www-form-urlencoded"));
 
 			Assert.Equal("OK", Server.Body(ok));
-			Assert.Contains(ok.Headers.GetValues("Set-Cookie"), c => c.StartsWith("ZalratecSsoToken=anna-token"));
+			Assert.Contains(Server.Cookies(ok), c => c.StartsWith("ZalratecSsoToken=anna-token"));
 			Assert.Equal("FAILED", Server.Body(failed));
 		}
 
