@@ -56,7 +56,7 @@ namespace Zalratec.Core
 			if (int.TryParse(url, out int number))
 				Init(new ItemRef(number), null);
 			else
-				Parse(new Uri(HttpContext.Current?.Request.Url ?? new Uri("http://localhost/"), url));
+				Parse(new Uri(RequestUrl, url));
 		}
 
 		/// <summary>Initializes a locator from a URL.</summary>
@@ -92,8 +92,11 @@ namespace Zalratec.Core
 		public bool UseUriEscaping { get; set; } = true;
 		public bool IsLocalFile => ItemReference == null;
 		public bool IsCms => Url.AbsolutePath.StartsWith("/cms/", StringComparison.OrdinalIgnoreCase);
-		public Uri BaseUrl => new Uri((url ?? HttpContext.Current?.Request.Url ?? new Uri("http://localhost/")).GetLeftPart(UriPartial.Authority) + "/");
+		public Uri BaseUrl => new Uri((url ?? RequestUrl).GetLeftPart(UriPartial.Authority) + "/");
 		public Uri Url => url ?? new Uri(BaseUrl, Build(false, false));
+
+		/// <summary>Gets the current request's URL, or http://localhost/ outside a request.</summary>
+		static Uri RequestUrl => HttpContext.Current?.Request.Url ?? new Uri("http://localhost/");
 
 		void Parse(Uri address)
 		{
