@@ -82,13 +82,7 @@ namespace Zalratec.AspNet.Bridge
 		{
 			if (Page.Form != null)
 			{
-				HtmlInputButton hidden = new HtmlInputButton("hidden")
-				{
-					Value = ItemLocation,
-					Name = "_cmsItem"
-				};
-
-				Page.Form.Controls.Add(hidden);
+				Page.ClientScript.RegisterHiddenField("_cmsItem", ItemLocation);
 			}
 			else
 			{

@@ -92,6 +92,9 @@ namespace Zalratec.AspNet.Bridge
 
 				output.Write(RenderSXML(text, Location).ToString());
 			}
+
+			// markup with server controls was moved into the control collection
+			RenderChildren(output);
 		}
 
 		/// <summary>

@@ -26,6 +26,7 @@ namespace Bridge.Tests
 			{
 				File.WriteAllText(Path.Combine(Root, "Bare.master"), @"<%@ Master Language=""C#"" Inherits=""Zalratec.AspNet.Bridge.Master"" %><asp:ContentPlaceHolder ID=""Main"" runat=""server"" />");
 				File.WriteAllText(Path.Combine(Root, "Bare.aspx"), @"<%@ Page Language=""C#"" MasterPageFile=""~/Bare.master"" %><asp:Content ContentPlaceHolderID=""Main"" runat=""server"">Bare page</asp:Content>");
+				File.WriteAllText(Path.Combine(Root, "Control.aspx"), @"<%@ Page Language=""C#"" %><%@ Register TagPrefix=""cms"" Namespace=""Zalratec.AspNet.Bridge"" Assembly=""Zalratec.AspNet.Bridge"" %><cms:Region runat=""server""><p>A <asp:Literal runat=""server"" Text=""control"" /></p></cms:Region>");
 			}
 		}
 
@@ -55,7 +56,7 @@ namespace Bridge.Tests
 
 			Assert.Contains("<p>Item: 5</p>", body);
 			Assert.Contains("action=\"/en/example\"", body);
-			Assert.Contains("type=\"hidden\" value=\"5\"", body);
+			Assert.Contains("name=\"_cmsItem\" id=\"_cmsItem\" value=\"5\"", body);
 		}
 
 		[Fact]
@@ -86,6 +87,7 @@ namespace Bridge.Tests
 			Assert.Contains("<p>Inline <b>markup</b></p>", body);
 			Assert.Contains("<p>Base64</p>", body);
 			Assert.Contains("<p>Picked item</p>", body);
+			Assert.Equal("<p>A control</p>", Server.Body(server.Get("/Control.aspx")));
 			Assert.Equal(HttpStatusCode.InternalServerError, missing.StatusCode);
 			Assert.Contains("Region cannot be rendered: item not found", Server.Body(missing));
 		}
