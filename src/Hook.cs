@@ -331,12 +331,12 @@ namespace Zalratec.AspNet.Bridge
 
                     CmsResponseInfo responseInfo = new CmsResponseInfo();
 
-                    // ii is not checked for null here. An item number that resolves to no item
-                    // info fails on this line.
-                    responseInfo.ContentType = ii.FileType.MimeType.Name;
+                    // An item number that resolves to no item info leaves the content type and
+                    // file name unset; the handler then answers that the item is not found.
+                    responseInfo.ContentType = ii?.FileType.MimeType.Name;
                     responseInfo.ItemNr = loc.ItemReference.Number;
                     responseInfo.RequestBaseUrl = loc.BaseUrl;
-                    responseInfo.RequestFileName = ii.FriendlyName;
+                    responseInfo.RequestFileName = ii?.FriendlyName;
                     responseInfo.RequestUrl = loc.Url;
 
                     ResponseInfo.Current = responseInfo;
@@ -568,7 +568,7 @@ namespace Zalratec.AspNet.Bridge
         {
             // Update URL? This only works when item is loaded through a matching route (based on friendly url).
 
-            if (Site.Current.Channels.FriendlyNames.EnforceFriendlyName && locator.ItemReference.Channel.UseFriendlyNames && itemInfo.FriendlyName != null)
+            if (Site.Current.Channels.FriendlyNames.EnforceFriendlyName && locator.ItemReference.Channel.UseFriendlyNames && itemInfo?.FriendlyName != null)
             {
                 // Only GET requests outside the resource paths are redirected, so form posts are
                 // never lost to a 301.
@@ -1297,7 +1297,7 @@ namespace Zalratec.AspNet.Bridge
             response.StatusDescription = "Authentication Required";
             response.RedirectLocation = null;
             // The body is cleared so the 401 page replaces the login redirect's content.
-            response.Clear();
+            response.ClearContent();
             response.ContentType = "text/html";
             response.Write(this.DefaultUnauthorizedResponseHtml);
         }

@@ -48,6 +48,7 @@ namespace Bridge.Tests
 
 			Assert.Equal(HttpStatusCode.Found, response.StatusCode);
 			Assert.Equal(server.BaseUrl + "/en/missing", response.Headers.Location.OriginalString);
+			Assert.Equal(server.BaseUrl + "/en/missing", server.Get("/cms.ashx?id=99").Headers.Location.OriginalString);
 		}
 
 		[Fact]
