@@ -290,10 +290,10 @@ namespace Zalratec.AspNet.Bridge
 				context.Response.Status = "404 File Not Found";
 				context.Response.Write(ex.Message);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				context.Response.Status = "500 Internal Error";
-				context.Response.Write(ex.ToString());
+				context.Response.Write("Internal Error");
 			}
 		}
 

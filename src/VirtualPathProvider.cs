@@ -139,7 +139,7 @@ namespace Zalratec.AspNet.Bridge
 		{
 			if (!IsVPP(virtualPath))
 			{
-				return null;
+				return Previous.GetCacheDependency(virtualPath, virtualPathDependencies, utcStart);
 			}
 
 			Locator link = GetCmsLocation(virtualPath);
@@ -366,6 +366,14 @@ namespace Zalratec.AspNet.Bridge
 		public TimerCacheDependency(int milliseconds)
 		{
 			this.timer = new Timer(state => { NotifyDependencyChanged(null, null); }, null, milliseconds, milliseconds);
+		}
+
+		/// <summary>
+		/// Stops the timer when the dependency is released.
+		/// </summary>
+		protected override void DependencyDispose()
+		{
+			this.timer.Dispose();
 		}
 	}
 
