@@ -94,7 +94,7 @@ namespace Zalratec.AspNet.Bridge
 			RenderSettings settings = new RenderSettings();
 
 			request.MetaData["X-Requested-By"] = "ASP.NET";
-			RenderEngine engine = new RenderEngine(Zalratec.Core.Site.Current.Channels.DefaultChannel, request, settings);
+			using RenderEngine engine = new RenderEngine(Zalratec.Core.Site.Current.Channels.DefaultChannel, request, settings);
 
 			engine.AfterItemDataLoad += delegate (object sender, RenderEngineEventArgs e) {
 				e.RenderEngine.Settings.RenderTemplate = RenderTemplate.Create(sxmlString);

@@ -77,6 +77,11 @@ namespace Zalratec.AspNet.Bridge
 			refCount--;
 
 			semaphore.Release();
+
+			if (refCount == 0)
+			{
+				semaphore.Close();
+			}
 		}
 
 		/// <summary>
