@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Web.UI;
-using System.Web.UI.HtmlControls;
 
 using Zalratec.Core;
 
