@@ -144,16 +144,16 @@ namespace Zalratec.AspNet.Bridge
 
         void ssm_Start(object sender, EventArgs e)
         {
-            Site context = Site.Current;
-            if (context != null && context.Startup.State == SiteStartupState.Open)
-                context.Sessions.Add();
+            Site site = Site.Current;
+            if (site != null && site.Startup.State == SiteStartupState.Open)
+                site.Sessions.Add();
         }
 
         void ssm_End(object sender, EventArgs e)
         {
-            Site context = Site.Current;
-            if (context != null && context.Startup.State == SiteStartupState.Open)
-                context.Sessions.Remove();
+            Site site = Site.Current;
+            if (site != null && site.Startup.State == SiteStartupState.Open)
+                site.Sessions.Remove();
         }
 
         public void Dispose() { }
@@ -301,22 +301,22 @@ namespace Zalratec.AspNet.Bridge
                     context.Items["enforcefriendlyurl.olduri"] = url;
                     if (ii != null && Web.Utility.IsAspNetFileExtension(ii.FileType.FileExtension))
                     {
-                        string jon = site.Channels.FriendlyNames.MapToFriendlyUrl(url);
-                        if (jon != null)
+                        string friendlyUrl = site.Channels.FriendlyNames.MapToFriendlyUrl(url);
+                        if (friendlyUrl != null)
                         {
                             // The last segment decides the suffix. Without a dot, ".aspx.mvc" is
                             // added; with one, the extension is replaced. Example: "/en/start"
                             // becomes "/en/start.aspx.mvc", and "/en/page.htm" becomes
                             // "/en/page.mvc".
-                            string[] parts = jon.Split('/');
+                            string[] parts = friendlyUrl.Split('/');
                             if (parts[parts.Length - 1].LastIndexOf('.') == -1)
-                                jon += ".aspx";
+                                friendlyUrl += ".aspx";
                             else
-                                jon = jon.Substring(0, jon.LastIndexOf('.'));
+                                friendlyUrl = friendlyUrl.Substring(0, friendlyUrl.LastIndexOf('.'));
 
-                            jon += ".mvc";
+                            friendlyUrl += ".mvc";
 
-                            context.RewritePath("/" + CmsPathProvider.Prefix + "/" + new Locator(jon).Url.PathAndQuery);
+                            context.RewritePath("/" + CmsPathProvider.Prefix + "/" + new Locator(friendlyUrl).Url.PathAndQuery);
                             return;
                         }
                     }
@@ -365,10 +365,10 @@ namespace Zalratec.AspNet.Bridge
                     if (ext.StartsWith("."))
                         ext = ext.Substring(1);
 
-                    FileType[] ul = Site.Current.FileTypes.GetByExtension(ext);
+                    FileType[] fileTypes = Site.Current.FileTypes.GetByExtension(ext);
 
-                    if (ul != null && ul.Length != 0)
-                        responseInfo.ContentType = ul[0].MimeType.Name;
+                    if (fileTypes != null && fileTypes.Length != 0)
+                        responseInfo.ContentType = fileTypes[0].MimeType.Name;
 
                     responseInfo.RequestBaseUrl = loc.BaseUrl;
                     responseInfo.RequestFileName = Path.GetFileName(localFile);
@@ -891,11 +891,11 @@ namespace Zalratec.AspNet.Bridge
                 return; // Ingen anledning att göra något i detta fallet
 
             application.Lock();
-            Site cx = application[SITE_KEY] as Site;
+            Site site = application[SITE_KEY] as Site;
 
-            if (cx != null)
+            if (site != null)
             {
-                cx.Dispose();
+                site.Dispose();
                 application.Remove(SITE_KEY);
             }
 
@@ -1072,13 +1072,13 @@ namespace Zalratec.AspNet.Bridge
                     return;
                 }
 
-                string str = HostingEnvironment.MapPath(current.Request.FilePath);
-                bool flag = false;
+                string physicalPath = HostingEnvironment.MapPath(current.Request.FilePath);
+                bool isMappedVirtualPath = false;
 
                 if (HttpContext.Current.Items["VIRTUAL_PATH_FILE"] != null)
                 {
-                    str = (string)HttpContext.Current.Items["VIRTUAL_PATH_FILE"];
-                    flag = true;
+                    physicalPath = (string)HttpContext.Current.Items["VIRTUAL_PATH_FILE"];
+                    isMappedVirtualPath = true;
                 }
 
                 long length = -1L;
@@ -1086,13 +1086,13 @@ namespace Zalratec.AspNet.Bridge
                 {
                     // Directories are left to IIS. Opening the file with read sharing shows that
                     // it exists and can be read before its size is recorded.
-                    if (Directory.Exists(str))
+                    if (Directory.Exists(physicalPath))
                     {
                         return;
                     }
-                    using (new FileStream(str, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    using (new FileStream(physicalPath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        length = new FileInfo(str).Length;
+                        length = new FileInfo(physicalPath).Length;
                         current.Items["FileSize"] = length;
                     }
                 }
@@ -1120,9 +1120,9 @@ namespace Zalratec.AspNet.Bridge
                 }
                 // Only a file mapped from a virtual path is sent here; other files go to the
                 // normal static handler.
-                if (flag && (length > -1L))
+                if (isMappedVirtualPath && (length > -1L))
                 {
-                    HttpContext.Current.Response.TransmitFile(str);
+                    HttpContext.Current.Response.TransmitFile(physicalPath);
                     HttpContext.Current.Response.End();
                 }
             }
@@ -1130,29 +1130,29 @@ namespace Zalratec.AspNet.Bridge
 
         void application_EndRequest(object sender, EventArgs e)
         {
-            HttpContext t = HttpContext.Current;
+            HttpContext context = HttpContext.Current;
 
-            if (Site.Current == null || t == null)
+            if (Site.Current == null || context == null)
                 return;
 
             using (SiteAccess.AcquireAccess(SiteAccessType.Read))
             {
-                if (t.Handler is SessionHandler)
+                if (context.Handler is SessionHandler)
                 {
-                    SessionRequestManager.UnregisterRequest(t);
+                    SessionRequestManager.UnregisterRequest(context);
 
                     // After the first complete render of an item whose mode was not set, the item
                     // gets the Cookie mode, unless the request was flagged as AIM.
-                    if (((SessionHandler)t.Handler).RenderCompleted &&
-                         t.Items.Contains("ResponseInfo") &&
-                         t.Items.Contains("SessionMode") &&
-                         t.Items.Contains("SessionModeWasNotSet") &&
-                        (bool)t.Items["SessionModeWasNotSet"])
+                    if (((SessionHandler)context.Handler).RenderCompleted &&
+                         context.Items.Contains("ResponseInfo") &&
+                         context.Items.Contains("SessionMode") &&
+                         context.Items.Contains("SessionModeWasNotSet") &&
+                        (bool)context.Items["SessionModeWasNotSet"])
                     {
-                        if (!(t.Items.Contains("IsAIMRequest") && (bool)t.Items["IsAIMRequest"]))
+                        if (!(context.Items.Contains("IsAIMRequest") && (bool)context.Items["IsAIMRequest"]))
                         {
-                            CmsResponseInfo ri = t.Items["ResponseInfo"] as CmsResponseInfo;
-                            SessionMode mode = (SessionMode)t.Items["SessionMode"];
+                            CmsResponseInfo ri = context.Items["ResponseInfo"] as CmsResponseInfo;
+                            SessionMode mode = (SessionMode)context.Items["SessionMode"];
 
                             if (mode == SessionMode.NotSet)
                                 mode = SessionMode.Cookie;
@@ -1164,16 +1164,15 @@ namespace Zalratec.AspNet.Bridge
 
                 // Redirects that carry ReturnUrl are rebuilt against the channel's login page with
                 // the original raw URL.
-                if (!string.IsNullOrEmpty(t.Response.RedirectLocation) && (t.Response.RedirectLocation.IndexOf("ReturnUrl=") != -1))
+                if (!string.IsNullOrEmpty(context.Response.RedirectLocation) && (context.Response.RedirectLocation.IndexOf("ReturnUrl=") != -1))
                 {
                     string newLocation = FixRedirectLocation();
-                    t.Response.RedirectLocation = newLocation;
+                    context.Response.RedirectLocation = newLocation;
                 }
 
                 UserContextBase.Clear();
             }
 
-            HttpContext context = HttpContext.Current;
             // For Basic-auth or JSON requests, a 302 to a login page is turned into a 401, because
             // such clients cannot follow a form login.
             if (context.Response.StatusCode == 302)
