@@ -94,7 +94,7 @@ namespace Zalratec.AspNet.Bridge
 
         private void context_AuthorizeRequest(object sender, EventArgs e)
         {
-            Zalratec.AspNet.Bridge.Handler.SetCurrentUser();
+            Handler.SetCurrentUser();
 
             // BeginRequest stores the URL as it was before rewriting under this key whenever the
             // request resolves to an item. It is consumed here, after the user is known, so the
@@ -198,7 +198,7 @@ namespace Zalratec.AspNet.Bridge
                 // Outside the build host, any request made while the site is missing or failed
                 // ends in an exception. It carries the module's own startup exception if there is
                 // one, otherwise the site's.
-                if (site == null || (site != null && site.Startup.State == SiteStartupState.Failed))
+                if (site == null || site.Startup.State == SiteStartupState.Failed)
                 {
                     if (StartupException != null)
                         throw new ZalratecException(Errors.StartSiteException, "An error occurred while starting the site: {0}", StartupException, StartupException.Message);
@@ -424,7 +424,7 @@ namespace Zalratec.AspNet.Bridge
                 HttpContext.Current.Response.RedirectLocation = newUrl;
                 HttpContext.Current.Response.Cache.SetCacheability(HttpCacheability.NoCache);
 
-                var descr = (string)null;
+                string descr = null;
                 // Only these five status codes get a title and link text; any other code leaves
                 // both empty in the body.
                 switch (statusCode)
@@ -916,8 +916,7 @@ namespace Zalratec.AspNet.Bridge
 
             try
             {
-                Exception ex = null;
-                ex = (Exception)e.ExceptionObject;
+                Exception ex = (Exception)e.ExceptionObject;
 
                 // Walks the whole InnerException chain, outermost first, so the root cause ends up
                 // at the bottom of the log entry.
@@ -1038,7 +1037,7 @@ namespace Zalratec.AspNet.Bridge
             {
                 // Kolla om current user behöver sättas
                 if (Security.UserContext.Current == null)
-                    Zalratec.AspNet.Bridge.Handler.SetCurrentUser();
+                    Handler.SetCurrentUser();
 
                 HttpContext current = HttpContext.Current;
 

@@ -75,9 +75,7 @@ namespace Zalratec.AspNet.Bridge
 
 				try
 				{
-					string decoded = Encoding.Unicode.GetString(Convert.FromBase64String(text));
-
-					text = decoded;
+					text = Encoding.Unicode.GetString(Convert.FromBase64String(text));
 				}
 				catch
 				{
