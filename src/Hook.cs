@@ -1097,13 +1097,12 @@ namespace Zalratec.AspNet.Bridge
                 }
                 catch (Zalratec.Base.SecurityException)
                 {
-                    // 0x191 is 401, so access errors become Unauthorized and every other failure
-                    // becomes 404.
-                    throw new HttpException(0x191, "Access denied");
+                    // Access errors become Unauthorized and every other failure becomes 404.
+                    throw new HttpException((int)HttpStatusCode.Unauthorized, "Access denied");
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    throw new HttpException(0x191, "Access denied");
+                    throw new HttpException((int)HttpStatusCode.Unauthorized, "Access denied");
                 }
                 catch (FileNotFoundException)
                 {
