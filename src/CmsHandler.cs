@@ -161,7 +161,7 @@ namespace Zalratec.AspNet.Bridge
 			if (e.RenderEngine.Response.Cacheable)
 				ResponseInfo.TryToEndWithNotModified(httpContext, e.RenderEngine.Response.LastModified, e.RenderEngine.Response.MaxAge);
 
-			// Set resonance headers
+			// Set response headers
 			DateTime lastModified = e.RenderEngine.Response.LastModified;
 			if (lastModified.ToUniversalTime() > DateTime.UtcNow)
 				lastModified = DateTime.UtcNow;
@@ -269,10 +269,7 @@ namespace Zalratec.AspNet.Bridge
 					throw new FileNotFoundException("Resource not found: " + path);
 
 				// strip through /res/
-				if (path.StartsWith("/cms", StringComparison.Ordinal))
-					path = path.Substring(r + 5);
-				else
-					path = path.Substring(r + 5);
+				path = path.Substring(r + 5);
 
 				// strip version number, ie '?v=3.0'
 				r = path.IndexOf("?");
