@@ -306,14 +306,14 @@ namespace Zalratec.AspNet.Bridge
 			Site site = Site.Current;
 			Locator link = null;
 
-			string copy = (virtualPath.Substring(Prefix.Length + 1)); // strip cmsvp
-			string output = site.Channels.FriendlyNames.MapToNormalUrl(null, copy);
+			string path = virtualPath.Substring(Prefix.Length + 1); // strip cmsvp
+			string output = site.Channels.FriendlyNames.MapToNormalUrl(null, path);
 
-			if (output.Equals(copy, StringComparison.Ordinal))
+			if (output.Equals(path, StringComparison.Ordinal))
 			{
 				// still old style
 
-				string[] pieces = virtualPath.Split('/', '/', '.');
+				string[] pieces = virtualPath.Split('/', '.');
 
 				if (pieces.Length != 5) // 0 for starting slash in /cmsvp, 1 in altchannel
 				{
